@@ -71,7 +71,7 @@ public sealed class BriviBexRentaVelImportOperationStore
             using var scope = _scopeFactory.CreateScope();
             var importer = scope.ServiceProvider.GetRequiredService<RentaVelLegacyImporter>();
             var progress = new Progress<BriviBexRentaVelImportProgress>(UpdateProgress);
-            var result = await importer.ImportAsync(request, progress);
+            var result = await importer.ImportAsync(request, progress, CancellationToken.None);
             lock (_sync)
             {
                 // Records are swapped whole under the lock, so readers of Current never see a
