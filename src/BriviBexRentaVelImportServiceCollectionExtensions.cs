@@ -27,9 +27,8 @@ public static class BriviBexRentaVelImportServiceCollectionExtensions
             client.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("Mozilla", "5.0"));
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("*/*"));
         });
-        // This plain scoped registration comes after AddHttpClient and is the one resolved for the
-        // importer.
-        services.AddScoped<RentaVelLegacyImporter>();
+        // AddHttpClient registers the importer itself as a typed client, so it gets the client
+        // configured above; a later plain registration would hand it the unconfigured default one.
         services.AddSingleton<BriviBexRentaVelImportOperationStore>();
         // Exposes the options value directly so consumers can take it without IOptions.
         services.AddSingleton(serviceProvider => serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<BriviBexRentaVelImportOptions>>().Value);
