@@ -109,7 +109,9 @@ public sealed class BriviBexRentaVelImportOperationStore
     {
         lock (_sync)
         {
-            if (_current is null)
+            // Reports from Progress<T> arrive on the thread pool and may come after the run has
+            // ended; those must not overwrite the final state.
+            if (_current?.Status != "running")
             {
                 return;
             }
