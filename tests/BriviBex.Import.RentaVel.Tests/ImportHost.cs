@@ -1,4 +1,6 @@
+using System.Text.Json;
 using BriviBex.EntityFrameworkCore;
+using BriviBex.EntityFrameworkCore.Entities.Media;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -92,6 +94,15 @@ public sealed class ImportHost : IAsyncDisposable
     }
 
     public BriviBexDbContext Db() => new(new DbContextOptionsBuilder<BriviBexDbContext>().UseSqlite(CmsConnectionString).Options);
+
+    /// <summary>
+    /// Media assets keyed by the legacy id the importer wrote into their metadata.
+    /// </summary>
+    public static async Task<Dictionary<long, CmsMediaAsset>> MediaByLegacyIdAsync(BriviBexDbContext db)
+    {
+        var assets = await db.MediaAssets.ToListAsync();
+        return assets.ToDictionary(asset => JsonDocument.Parse(asset.MetadataJson!).RootElement.GetProperty("legacyId").GetInt64());
+    }
 
     public async ValueTask DisposeAsync()
     {

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using BriviBex.EntityFrameworkCore.Entities.Media;
 using BriviBex.EntityFrameworkCore.Entities.Schema;
 using Microsoft.EntityFrameworkCore;
 
@@ -122,7 +121,7 @@ public sealed class JobTests
         Assert.Equal(6, result.ImportedMedia);
         Assert.Empty(result.Warnings);
         await using var db = host.Db();
-        var assets = await AssetsByLegacyIdAsync(db);
+        var assets = await ImportHost.MediaByLegacyIdAsync(db);
         foreach (var (legacyId, asset) in assets)
         {
             var source = Directory.GetFiles(Path.Combine(ImportHost.SampleSite, "content", "cms", "files"), $"{legacyId}.*").Single();
@@ -179,7 +178,7 @@ public sealed class JobTests
         Assert.Equal([$"Не удалось скачать файл {baseUrl}/content/cms/files/9.jpg"], result.Warnings);
         Assert.Equal(Enumerable.Repeat("Mozilla/5.0", 7), userAgents);
         await using var db = host.Db();
-        var assets = await AssetsByLegacyIdAsync(db);
+        var assets = await ImportHost.MediaByLegacyIdAsync(db);
         Assert.Equal([3L, 4, 5, 6, 7, 8], assets.Keys.Order());
         Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(ImportHost.SampleSite, "content/cms/files/7.jpg")), await File.ReadAllBytesAsync(Path.Combine(host.MediaRoot, assets[7].StorageKey)));
         Assert.Equal("image/jpeg", assets[7].ContentType);
@@ -194,7 +193,7 @@ public sealed class JobTests
 
         Assert.Equal(4, result.RewrittenLinks);
         await using var db = host.Db();
-        var assets = await AssetsByLegacyIdAsync(db);
+        var assets = await ImportHost.MediaByLegacyIdAsync(db);
         var texts = await db.ContentAttributes.Where(attribute => attribute.Alias == "content_text").Select(attribute => attribute.StringValue!).ToListAsync();
         Assert.DoesNotContain(texts, text => text.Contains("/content/cms/files/"));
         Assert.Contains($"<a href=\"{assets[3].Url}\">Прайс-лист</a></p><img src=\"{assets[4].Url}\">", texts.Single(text => text.Contains("Добро пожаловать")));
@@ -230,11 +229,5 @@ public sealed class JobTests
             Assert.NotNull(failed.CompletedAt);
             Assert.Contains(error, failed.Logs[^1]);
         }
-    }
-
-    private static async Task<Dictionary<long, CmsMediaAsset>> AssetsByLegacyIdAsync(BriviBex.EntityFrameworkCore.BriviBexDbContext db)
-    {
-        var assets = await db.MediaAssets.ToListAsync();
-        return assets.ToDictionary(asset => JsonDocument.Parse(asset.MetadataJson!).RootElement.GetProperty("legacyId").GetInt64());
     }
 }

@@ -152,8 +152,7 @@ public sealed class RuleTests
         Assert.Equal((2, 6), (capped.ImportedMedia, full.ImportedMedia));
         Assert.Equal([missing, missing], capped.Warnings.Concat(full.Warnings));
         await using var db = host.Db();
-        var assets = await db.MediaAssets.ToListAsync();
-        var byLegacyId = assets.ToDictionary(asset => JsonDocument.Parse(asset.MetadataJson!).RootElement.GetProperty("legacyId").GetInt64());
+        var byLegacyId = await ImportHost.MediaByLegacyIdAsync(db);
         Assert.Equal([3L, 4, 5, 6, 7, 8, 9, 50], byLegacyId.Keys.Order());
         Assert.Equal(("Запасной.jpg", "image/webp"), (byLegacyId[9].FileName, byLegacyId[9].ContentType));
         var about = await db.Contents.SingleAsync(content => content.NormalizedUrl == "/about");
