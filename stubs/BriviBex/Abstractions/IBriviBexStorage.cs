@@ -56,8 +56,8 @@ public sealed class BriviBexFileSystemStorage(string rootPath, string publicPref
     /// <inheritdoc />
     public async Task<BriviBexStorageSaveResult> SaveAsync(BriviBexStorageSaveRequest request, CancellationToken cancellationToken)
     {
-        var folder = string.IsNullOrWhiteSpace(request.Folder) ? string.Empty : request.Folder.Trim('/');
-        var storageKey = string.Join('/', new[] { folder, $"{Guid.NewGuid():N}{Path.GetExtension(request.FileName)}" }.Where(part => part.Length > 0));
+        var name = $"{Guid.NewGuid():N}{Path.GetExtension(request.FileName)}";
+        var storageKey = string.IsNullOrWhiteSpace(request.Folder) ? name : $"{request.Folder.Trim('/')}/{name}";
         var path = Path.Combine(rootPath, storageKey);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         await using (var target = File.Create(path))
