@@ -66,6 +66,7 @@ public sealed class JobTests
                 [("content_available", CmsFieldType.Boolean), ("content_files", CmsFieldType.Files), ("content_photo", CmsFieldType.Images), ("content_price", CmsFieldType.Decimal), ("content_stock", CmsFieldType.Integer), ("content_text", CmsFieldType.Html)],
                 product.Fields.OrderBy(field => field.Alias).Select(field => (field.Alias, field.Type)));
             Assert.Equal(["katalog", "media", "osnovnoe"], product.Sections.Select(section => section.Alias).Order());
+            Assert.Equal([10, 20, 30], product.Sections.Select(section => section.Order).Order());
             Assert.Equal(product.Sections.Single(section => section.Alias == "media").Id, product.Fields.Single(field => field.Alias == "content_photo").SectionId);
 
             var contents = await db.Contents.Include(content => content.Attributes).ToDictionaryAsync(content => content.NormalizedUrl);

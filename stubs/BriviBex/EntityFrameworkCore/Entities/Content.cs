@@ -25,7 +25,7 @@ public sealed class CmsContent
     public int RedirectStatusCode { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset UpdatedAt { get; set; }
-    public List<CmsContentAttribute> Attributes { get; set; } = [];
+    public HashSet<CmsContentAttribute> Attributes { get; set; } = [];
 }
 
 /// <summary>
@@ -46,7 +46,7 @@ public sealed class CmsContentAttribute
     public TimeOnly? TimeValue { get; set; }
     public DateTimeOffset? DateTimeValue { get; set; }
     public string? JsonValue { get; set; }
-    public List<CmsMediaAsset> MediaAssets { get; set; } = [];
+    public HashSet<CmsMediaAsset> MediaAssets { get; set; } = [];
 }
 
 /// <summary>

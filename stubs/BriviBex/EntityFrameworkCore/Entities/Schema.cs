@@ -45,8 +45,8 @@ public sealed class CmsTemplate
     public bool SeoEnabled { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
     public DateTimeOffset UpdatedAt { get; set; }
-    public List<CmsTemplateSection> Sections { get; set; } = [];
-    public List<CmsTemplateField> Fields { get; set; } = [];
+    public HashSet<CmsTemplateSection> Sections { get; set; } = [];
+    public HashSet<CmsTemplateField> Fields { get; set; } = [];
 }
 
 /// <summary>

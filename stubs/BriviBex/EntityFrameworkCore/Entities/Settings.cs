@@ -12,7 +12,7 @@ public sealed class CmsSettingGroup
     public string Alias { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public int Order { get; set; }
-    public List<CmsSetting> Settings { get; set; } = [];
+    public HashSet<CmsSetting> Settings { get; set; } = [];
 }
 
 /// <summary>
