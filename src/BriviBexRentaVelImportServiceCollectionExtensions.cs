@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BriviBex.Import.RentaVel;
 
@@ -27,8 +28,9 @@ public static class BriviBexRentaVelImportServiceCollectionExtensions
             client.DefaultRequestHeaders.UserAgent.Add(new System.Net.Http.Headers.ProductInfoHeaderValue("Mozilla", "5.0"));
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("*/*"));
         });
-        // AddHttpClient registers the importer itself as a typed client, so it gets the client
-        // configured above; a later plain registration would hand it the unconfigured default one.
+        // AddHttpClient has already registered the importer as a typed client with the client
+        // configured above, so this plain scoped registration only applies when none exists.
+        services.TryAddScoped<RentaVelLegacyImporter>();
         services.AddSingleton<BriviBexRentaVelImportOperationStore>();
         // Exposes the options value directly so consumers can take it without IOptions.
         services.AddSingleton(serviceProvider => serviceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<BriviBexRentaVelImportOptions>>().Value);
