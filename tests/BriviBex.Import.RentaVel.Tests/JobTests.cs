@@ -37,7 +37,9 @@ public sealed class JobTests
 
         var operation = await host.RunAsync(host.Request(request => request.DryRun = true));
 
-        Assert.Equal(("completed", "Проверка импорта завершена"), (operation.Status, operation.Message));
+        Assert.Equal(("completed", 100, "Проверка импорта завершена"), (operation.Status, operation.Progress, operation.Message));
+        await Task.Delay(100);
+        Assert.Same(operation, host.Store.Current);
         var result = operation.Result!;
         Assert.True(result.DryRun);
         Assert.Equal((2, 2, 4, 11, 7, 5, 6), (result.SourceViews, result.SourceBlocks, result.SourceTemplates, result.SourceFields, result.SourceContents, result.SourceSettings, result.SourceMedia));
