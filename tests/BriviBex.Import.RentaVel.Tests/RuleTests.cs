@@ -74,7 +74,7 @@ public sealed class RuleTests
         var attributes = await db.ContentAttributes.Select(attribute => new { attribute.Content!.NormalizedUrl, attribute.Alias, attribute.IntegerValue }).ToListAsync();
         Assert.DoesNotContain(attributes, attribute => attribute.Alias == "content_subtitle");
         Assert.Equal(
-            [("/catalog/helmet", (long?)12)],
+            [("/catalog/helmet", 12)],
             attributes.Where(attribute => attribute.Alias == "content_stock").Select(attribute => (attribute.NormalizedUrl, attribute.IntegerValue)));
         Assert.Equal(CmsFieldType.Date, (await db.TemplateFields.FirstAsync(field => field.Alias == "content_subtitle")).Type);
     }
